@@ -1,0 +1,13 @@
+namespace DalviNex
+{
+    /// <summary>
+    /// The Event of a MonitorLog row.
+    /// </summary>
+    public enum LogEvents
+    {
+        Up,
+        Down,
+        OldValue,
+        NewValue
+    }
+}
