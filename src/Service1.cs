@@ -229,7 +229,7 @@ namespace DalviNex
                                
                                 log.CreatedOn = DateTime.Now;
                                 log.Event = (int)LogEvents.OldValue;
-                                log.EventText = sReponse;
+                                log.EventText = Monitor.CurrentResponse;
                                 log.MonitorId = Monitor.MonitorId;
                                 // The same log entity is reused. Setting IsNew to true makes each
                                 // Save insert a new row instead of updating the Up row.
@@ -237,7 +237,7 @@ namespace DalviNex
                                 log.Save();
                                 log.CreatedOn = DateTime.Now;
                                 log.Event = (int)LogEvents.NewValue;
-                                log.EventText = Monitor.CurrentResponse;
+                                log.EventText = sReponse;
                                 log.MonitorId = Monitor.MonitorId;
                                 log.IsNew = true;
                                 log.Save();
