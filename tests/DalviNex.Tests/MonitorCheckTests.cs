@@ -151,7 +151,7 @@ namespace DalviNex.Tests
         }
 
         /// <summary>
-        /// The monitor's log rows in order, each as Event:EventText, or null when it has none.
+        /// The monitor's log rows in order, each as Event:EventText, or DBNull when it has none.
         /// </summary>
         private static object Events(int monitorId)
         {
