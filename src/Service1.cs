@@ -28,6 +28,10 @@ namespace DalviNex
         public TimeSpan tsResponseTime = new TimeSpan(); // Elapsed Milliseconds for web response
         public string sReponse = ""; // The httpresponse as text. 
         /// <summary>
+        /// Held by the pass in stmUrlCheck_Elapsed, as passes share the fields above.
+        /// </summary>
+        private readonly object oPassLock = new object();
+        /// <summary>
         /// Required designer variable.
         /// </summary>
         private System.ComponentModel.IContainer components = null;
@@ -127,11 +131,11 @@ namespace DalviNex
             // set.
             bFail = true;
             sReponse = ""; 
-            
+            System.Net.WebResponse resp = null;
             try
             {
                 System.Net.WebRequest req = System.Net.WebRequest.Create(sURL);
-                System.Net.WebResponse resp = req.GetResponse();
+                resp = req.GetResponse();
                 System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream());
                 string results = sr.ReadToEnd();
                 resp.Close();
@@ -144,6 +148,10 @@ namespace DalviNex
                 // On failure the exception message takes the place of the page body, and it
                 // becomes the Down log text.
                 sReponse = th.Message.ToString();
+                if (resp != null)
+                {
+                    resp.Close();
+                }
             }
             DateTime time2 = DateTime.Now;
             // Measured with DateTime.Now, so the time covers the request, the download and any
@@ -161,6 +169,11 @@ namespace DalviNex
         /// <param name="e"></param>
         private void stmUrlCheck_Elapsed(object sender, ElapsedEventArgs e)
         {
+            // A tick that comes while the last pass still runs is skipped.
+            if (!System.Threading.Monitor.TryEnter(oPassLock))
+            {
+                return;
+            }
             try
             {
                 MonitorCollection colMonitor = new MonitorCollection();
@@ -215,7 +228,7 @@ namespace DalviNex
                             Monitor.Save();
                         }
 
-                        if (Monitor.CheckChange.Value)
+                        if (Monitor.CheckChange == true)
                         {
                             // On the first check there is no stored body, so the current one
                             // becomes the baseline and no change is reported.
@@ -263,6 +276,10 @@ namespace DalviNex
             {
                 WriteLog(th.Message.ToString());
                
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(oPassLock);
             }
         }
         #endregion

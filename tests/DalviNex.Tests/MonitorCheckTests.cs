@@ -216,6 +216,23 @@ namespace DalviNex.Tests
         }
 
         [Fact]
+        public void OverlappingTicksKeepEachMonitorsOwnResult()
+        {
+            servers.Pages["/same"] = "same";
+            int same = AddMonitor("same", true, true);
+            int gone = AddMonitor("gone", true, false);
+
+            // A pass that outlasts the interval: the timer's next tick runs on another thread.
+            Thread other = new Thread(() => Enumerable.Range(0, 20).ToList().ForEach(i => Pass()));
+            other.Start();
+            Enumerable.Range(0, 20).ToList().ForEach(i => Pass());
+            other.Join();
+
+            Assert.Matches(@"^0:SUCCESS(\|0:SUCCESS)*$", (string)Events(same));
+            Assert.Matches(@"^(1:[^|]*\(500\)[^|]*\|?)+$", (string)Events(gone));
+        }
+
+        [Fact]
         public void ChangedContentIsLoggedOldThenNewAndMailed()
         {
             servers.Pages["/page"] = "one";
