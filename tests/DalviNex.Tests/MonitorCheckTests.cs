@@ -223,9 +223,16 @@ namespace DalviNex.Tests
             int gone = AddMonitor("gone", true, false);
 
             // A pass that outlasts the interval: the timer's next tick runs on another thread.
-            Thread other = new Thread(() => Enumerable.Range(0, 20).ToList().ForEach(i => Pass()));
+            ThreadStart passes = () =>
+            {
+                for (int i = 0; i < 20; i++)
+                {
+                    Pass();
+                }
+            };
+            Thread other = new Thread(passes);
             other.Start();
-            Enumerable.Range(0, 20).ToList().ForEach(i => Pass());
+            passes();
             other.Join();
 
             Assert.Matches(@"^0:SUCCESS(\|0:SUCCESS)*$", (string)Events(same));
