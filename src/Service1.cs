@@ -105,14 +105,14 @@ namespace DalviNex
             WriteLog("Started successfully.");
               // Monitor.Frequency is given in minutes. A value of 5 becomes 5 * 1000 * 60 = 300000
               // ms. A missing or non-numeric value makes int.Parse throw, and OnStart fails.
-              int what = int.Parse(System.Configuration.ConfigurationSettings.AppSettings.Get("Monitor.Frequency").ToString());
-              what = what * 1000;
-              what = what * 60;
+              int iInterval = int.Parse(System.Configuration.ConfigurationSettings.AppSettings.Get("Monitor.Frequency").ToString());
+              iInterval = iInterval * 1000;
+              iInterval = iInterval * 60;
               // The timer is already enabled with a 60000 ms interval from InitializeComponent.
               // Setting Interval while it runs restarts the count.
-              stmUrlCheck.Interval = what;
+              stmUrlCheck.Interval = iInterval;
               stmUrlCheck.Start(); 
-            WriteLog("Timer started at " + what.ToString() + " millisecond intervals");
+            WriteLog("Timer started at " + iInterval.ToString() + " millisecond intervals");
         }
         protected override void OnStop()
         {
