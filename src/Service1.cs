@@ -126,7 +126,7 @@ namespace DalviNex
         /// <param name="sURL"></param>
         private void getURL(string sURL)
         {
-            DateTime time = DateTime.Now;
+            DateTime dtStart = DateTime.Now;
             // Assume failure until the body has been read in full, so any exception leaves bFail
             // set.
             bFail = true;
@@ -153,10 +153,9 @@ namespace DalviNex
                     resp.Close();
                 }
             }
-            DateTime time2 = DateTime.Now;
             // Measured with DateTime.Now, so the time covers the request, the download and any
             // time spent failing.
-            tsResponseTime = time2 - time;
+            tsResponseTime = DateTime.Now - dtStart;
             
 
             
